@@ -154,4 +154,24 @@ public sealed class WebotsTests : IDisposable
         Assert.Contains("Webots 机器人连接失败", result.ErrorMessage);
         Assert.Contains("refused", result.ErrorMessage, StringComparison.OrdinalIgnoreCase);
     }
+
+    [Fact]
+    public async Task Connect_refused_by_the_bridge_closes_the_connection()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var bridge = Task.Run(async () =>
+        {
+            using var socket = await listener.AcceptTcpClientAsync();
+            var stream = socket.GetStream();
+            await new StreamReader(stream).ReadLineAsync();
+            await stream.WriteAsync("{\"success\":false,\"message\":\"busy\"}\n"u8.ToArray());
+            return await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+        });
+
+        var result = await _rig.Connect(Mode, ((IPEndPoint)listener.LocalEndpoint).Port);
+
+        Assert.Equal("Webots 机器人连接失败: busy", result.ErrorMessage);
+        Assert.Equal(0, await bridge);
+    }
 }

@@ -469,8 +469,17 @@ public sealed class RobotService : IRobotService
             }
 
             var client = await WebotsRobotClient.ConnectAsync(endpoint.IpAddress, endpoint.Port, WebotsConnectTimeout, ct).ConfigureAwait(false);
-            var hello = await client.HelloAsync(ct).ConfigureAwait(false);
-            WebotsRobotClient.EnsureSuccess(hello);
+            try
+            {
+                var hello = await client.HelloAsync(ct).ConfigureAwait(false);
+                WebotsRobotClient.EnsureSuccess(hello);
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
+
             _webotsClients[endpoint.RobotName] = client;
 
             _logger?.Info($"Webots 机器人已连接: {endpoint.RobotName} @ {endpoint.IpAddress}:{endpoint.Port}");
